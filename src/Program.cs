@@ -2,11 +2,11 @@ using WhiskerHmiService;
 using WhiskerHmiService.Security;
 using Microsoft.Extensions.Hosting.WindowsServices;
 
-// --import-identity <nexussec-dir> [--config <service-dir>]
+// --import-identity <package.whisker-panel> [--config <service-dir>]
 if (args.Length >= 2 && args[0] == "--import-identity")
 {
     var cfg = ".";
-    // Scanning starts at index 2 because 0 and 1 are the mode and directory, and the i + 1 bound
+    // Scanning starts at index 2 because 0 and 1 are the mode and package, and the i + 1 bound
     // keeps a trailing --config with no value from reading past the end.
     for (int i = 2; i + 1 < args.Length; i++)
         if (args[i] == "--config") cfg = args[i + 1];

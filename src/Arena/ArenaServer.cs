@@ -172,6 +172,10 @@ public class ArenaServer : IDisposable
             case (ushort)ArenaArea.AI:
                 _arena.WriteAiBulk(offset, BytesToInts(payload, count));
                 break;
+            case (ushort)ArenaArea.AQ:
+                var aqInts = BytesToInts(payload, count);
+                for (int i = 0; i < count; i++) _arena.WriteAq(offset + i, aqInts[i]);
+                break;
             case (ushort)ArenaArea.MB:
                 var mbBools = BytesToBools(payload, count);
                 for (int i = 0; i < count; i++)

@@ -260,8 +260,8 @@ public class EthernetIpDriver : IDisposable, IDeviceHealth
         if (_pollCount % 50 == 1)
             _logger.LogInformation("EIP {Name}: poll #{N}, {Ok}/{Total} tags ok", _config.Name, _pollCount, _handles.Count - errorsThisPoll, _handles.Count);
 
-        // Runs after the reads, so shadows hold fresh PLC values and divergence compares against
-        // what the PLC just reported.
+        // Runs after the reads, so queued writes land over the values just read and shadows hold
+        // what the PLC now has.
         ForwardLocalWrites();
     }
 
@@ -349,6 +349,9 @@ public class EthernetIpDriver : IDisposable, IDeviceHealth
                 continue;
             }
             WriteRemote(h, w.BoolValue, w.IntValue, w.FloatValue);
+            // Poll has just published the PLC's old value here; the written value replaces it so
+            // the divergence pass below does not send the old value back.
+            WriteLocal(h, w.BoolValue, w.IntValue, w.FloatValue);
         }
         if (unmatched is not null)
             foreach (var w in unmatched) _arena.RequeueWrite(w);
