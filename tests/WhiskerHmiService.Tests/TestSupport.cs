@@ -13,13 +13,27 @@ namespace WhiskerHmiService.Tests;
 
 static class TestSupport
 {
+    /// <summary>
+    /// The tests block pool threads while they wait (as the drivers do in their sync connects), and
+    /// on a two-core machine the pool grows too slowly for a connect to finish inside its timeout.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void GrowThreadPool() => ThreadPool.SetMinThreads(32, 32);
+
+    private static readonly HashSet<int> GivenPorts = [];
+
+    /// <summary>A free loopback port, never one handed out before: the OS may offer a port again
+    /// as soon as it is free, and two servers of one test must not share it.</summary>
     public static int FreePort()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
+        while (true)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            if (GivenPorts.Add(port)) return port;
+        }
     }
 
     public static string TempDir()
