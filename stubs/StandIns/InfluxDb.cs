@@ -41,7 +41,7 @@ public sealed class InfluxDb : IDisposable
     {
         lock (_buckets)
             return _buckets.FirstOrDefault(b => (string?)b["name"] == bucket) is { } found
-                ? found["retentionRules"]!.AsArray().Select(r => (long)r!["everySeconds"]!).FirstOrDefault()
+                ? EverySeconds(found["retentionRules"])
                 : null;
     }
 
@@ -57,6 +57,10 @@ public sealed class InfluxDb : IDisposable
         lock (_buckets) _buckets.Add(bucket);
         return bucket;
     }
+
+    /// <summary>The retention of a retentionRules array: its first everySeconds, 0 when there is none.</summary>
+    private static long EverySeconds(JsonNode? rules) =>
+        rules?.AsArray().Select(r => (long)r!["everySeconds"]!).FirstOrDefault() ?? 0;
 
     private static JsonArray Rules(long everySeconds) =>
         everySeconds > 0 ? [new JsonObject { ["type"] = "expire", ["everySeconds"] = everySeconds }] : [];
@@ -101,8 +105,7 @@ public sealed class InfluxDb : IDisposable
                 if ((string?)create["orgID"] != OrgId)
                     Reply(ctx, 404, new JsonObject { ["message"] = "organization not found" });
                 else
-                    Reply(ctx, 201, AddBucket((string)create["name"]!,
-                        create["retentionRules"]?.AsArray().Select(r => (long)r!["everySeconds"]!).FirstOrDefault() ?? 0).DeepClone());
+                    Reply(ctx, 201, AddBucket((string)create["name"]!, EverySeconds(create["retentionRules"])).DeepClone());
             }
             else if (req.HttpMethod == "PATCH" && path.StartsWith("/api/v2/buckets/"))
             {
@@ -111,8 +114,7 @@ public sealed class InfluxDb : IDisposable
                     Reply(ctx, 404, new JsonObject { ["message"] = "bucket not found" });
                 else
                 {
-                    bucket["retentionRules"] = Rules(JsonNode.Parse(body)!["retentionRules"]!.AsArray()
-                        .Select(r => (long)r!["everySeconds"]!).FirstOrDefault());
+                    bucket["retentionRules"] = Rules(EverySeconds(JsonNode.Parse(body)!["retentionRules"]));
                     Reply(ctx, 200, bucket.DeepClone());
                 }
             }

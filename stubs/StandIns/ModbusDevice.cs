@@ -1,13 +1,12 @@
 // Stand-in for a Modbus TCP field device (a plain server, not a device model): answers function
 // 0x03 (read holding registers) from a table of registers, exception 0x02 outside it.
 using System.Buffers.Binary;
-using System.Net.Sockets;
 
 namespace StandIns;
 
 public sealed class ModbusDevice(string ip, int port, Dictionary<int, ushort> registers) : TcpStandIn(ip, port)
 {
-    protected override void Serve(TcpClient client, Stream stream)
+    protected override void Serve(Stream stream)
     {
         while (true)
         {

@@ -3,7 +3,6 @@
 // ALERT_HISTORY with the bytes of a file. With a factory folder it speaks TLS: it presents that
 // folder's server certificate and requires a client certificate that chains to its CA.
 using System.Net.Security;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 
 namespace StandIns;
@@ -42,7 +41,7 @@ public sealed class Panel : TcpStandIn
         _anchors.ImportFromPemFile(Path.Combine(tlsDir, "ca_chain.pem"));
     }
 
-    protected override void Serve(TcpClient client, Stream stream)
+    protected override void Serve(Stream stream)
     {
         if (_serverCert is not null)
         {

@@ -3,7 +3,6 @@
 // Unconnected Send, from a table of atomic tags. Listens on port 44818 of a loopback address.
 using System.Buffers.Binary;
 using System.Globalization;
-using System.Net.Sockets;
 using System.Text;
 
 namespace StandIns;
@@ -56,7 +55,7 @@ public sealed class Plc : TcpStandIn
         }
     }
 
-    protected override void Serve(TcpClient client, Stream stream)
+    protected override void Serve(Stream stream)
     {
         while (true)
         {

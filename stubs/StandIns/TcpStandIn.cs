@@ -25,7 +25,7 @@ public abstract class TcpStandIn : IDisposable
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
     /// <summary>Serves one client until it leaves; any exception ends that client only.</summary>
-    protected abstract void Serve(TcpClient client, Stream stream);
+    protected abstract void Serve(Stream stream);
 
     private void AcceptLoop()
     {
@@ -37,7 +37,7 @@ public abstract class TcpStandIn : IDisposable
             lock (_clients) _clients.Add(client);
             new Thread(() =>
             {
-                try { Serve(client, client.GetStream()); }
+                try { Serve(client.GetStream()); }
                 catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException
                                            or System.Security.Authentication.AuthenticationException) { }
                 finally
