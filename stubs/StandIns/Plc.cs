@@ -28,7 +28,7 @@ public sealed class Plc : TcpStandIn
             var bytes = new byte[Types[type].Size];
             switch (type)
             {
-                case "BOOL": bytes[0] = value != 0 ? (byte)0xFF : (byte)0; break;
+                case "BOOL": bytes[0] = value != 0 ? (byte)1 : (byte)0; break;     // bit 0, as the driver reads and writes it
                 case "SINT": bytes[0] = (byte)(sbyte)value; break;
                 case "INT": BinaryPrimitives.WriteInt16LittleEndian(bytes, (short)value); break;
                 case "DINT": BinaryPrimitives.WriteInt32LittleEndian(bytes, (int)value); break;

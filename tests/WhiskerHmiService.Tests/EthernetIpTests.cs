@@ -41,11 +41,12 @@ public class EthernetIpTests
     [Fact]
     public void LocalWrite_ReachesThePlc_AndStays_ButNotToReadOnlyTags()
     {
-        using var plc = new Plc("127.0.0.23", ["Count:DINT=1", "Lock:BOOL=0"]);
+        using var plc = new Plc("127.0.0.23", ["Count:DINT=1", "Lock:BOOL=0", "Run:BOOL=1"]);
         var arena = new ArenaManager();
         using var driver = Driver(arena, "127.0.0.23", "ControlLogix",
             new() { PlcTag = "Count", DataType = "DINT", LocalArena = "md", LocalOffset = 2 },
-            new() { PlcTag = "Lock", DataType = "BOOL", LocalArena = "mb", LocalOffset = 4, Writeable = false });
+            new() { PlcTag = "Lock", DataType = "BOOL", LocalArena = "mb", LocalOffset = 4, Writeable = false },
+            new() { PlcTag = "Run", DataType = "BOOL", LocalArena = "mb", LocalOffset = 5 });
         driver.Connect();
         driver.Poll();
 
@@ -54,6 +55,8 @@ public class EthernetIpTests
         arena.EnqueueWrite(ArenaManager.LocalAreaIds.MD, 2, 555);
         arena.WriteMb(4, true);
         arena.EnqueueWrite(ArenaManager.LocalAreaIds.MB, 4, true);
+        arena.WriteMb(5, false);
+        arena.EnqueueWrite(ArenaManager.LocalAreaIds.MB, 5, false);
         driver.Poll();
         driver.Poll();
 
@@ -61,6 +64,8 @@ public class EthernetIpTests
         Assert.Equal(555, arena.ReadMd(2));
         Assert.Equal(0, plc.Get("Lock"));
         Assert.False(arena.ReadMb(4));
+        Assert.Equal(0, plc.Get("Run"));
+        Assert.False(arena.ReadMb(5));
     }
 
     [Fact]
