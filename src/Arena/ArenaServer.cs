@@ -47,7 +47,7 @@ public class ArenaServer : IDisposable
             try
             {
                 var client = await _listener.AcceptTcpClientAsync(_cts.Token);
-                _clients.Add(client);
+                lock (_clients) _clients.Add(client);
                 _logger.LogInformation("Client connected from {Endpoint}", client.Client.RemoteEndPoint);
                 _ = Task.Run(() => HandleClient(client, _cts.Token));
             }
@@ -77,6 +77,10 @@ public class ArenaServer : IDisposable
                 ushort areaId = BitConverter.ToUInt16(header, 1);
                 int offset = BitConverter.ToInt32(header, 3);
                 int count = BitConverter.ToInt32(header, 7);
+                // A count past the area's size can never be served, and it would size the reply or
+                // payload buffer; the client is dropped as for any request the area refuses.
+                if ((msgType == MSG_READ || msgType == MSG_WRITE) && count > AreaSize(areaId))
+                    throw new InvalidDataException($"count {count} is past the size of area {areaId}");
 
                 if (msgType == MSG_READ)
                 {
@@ -138,7 +142,7 @@ public class ArenaServer : IDisposable
         }
         finally
         {
-            _clients.Remove(client);
+            lock (_clients) _clients.Remove(client);
             client.Dispose();
         }
     }
@@ -211,6 +215,19 @@ public class ArenaServer : IDisposable
         }
     }
 
+    private int AreaSize(ushort areaId) => areaId switch
+    {
+        (ushort)ArenaArea.DI => _arena.DiSize,
+        (ushort)ArenaArea.DQ => _arena.DqSize,
+        (ushort)ArenaArea.AI => _arena.AiSize,
+        (ushort)ArenaArea.AQ => _arena.AqSize,
+        (ushort)ArenaArea.MB => _arena.MbSize,
+        (ushort)ArenaArea.MW => _arena.MwSize,
+        (ushort)ArenaArea.MR => _arena.MrSize,
+        (ushort)ArenaArea.MD => _arena.MdSize,
+        _ => int.MaxValue,  // an unknown area reads and writes nothing
+    };
+
     private int GetPayloadSize(ushort areaId, int count) => areaId switch
     {
         0 or 1 or 4 => count,        // bools: 1 byte each
@@ -280,7 +297,10 @@ public class ArenaServer : IDisposable
     public void Dispose()
     {
         _cts?.Cancel();
-        foreach (var c in _clients) c.Dispose();
+        // A copy, since each disposed client's handler removes itself from the list.
+        TcpClient[] clients;
+        lock (_clients) clients = _clients.ToArray();
+        foreach (var c in clients) c.Dispose();
         _listener?.Stop();
     }
 }

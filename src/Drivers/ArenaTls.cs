@@ -141,8 +141,17 @@ public sealed class ArenaTls
             return false;
         }
 
-        // The pin is checked only after the chain builds, so a pinned certificate must also chain
-        // to an anchor; pinning narrows trust and never widens it.
+        // A certificate the CA issued to another device must not stand in for this one, so the
+        // name the platform checked against the host we dialled has to match.
+        if ((errors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
+        {
+            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "ArenaTCP {Name}: server cert {Subject} does not name the host it was reached at",
+                _deviceName, server.Subject);
+            return false;
+        }
+
+        // The pin is checked only after the chain and the name, so a pinned certificate must also
+        // chain to an anchor and name the host; pinning narrows trust and never widens it.
         if (_pinnedFingerprint is not null)
         {
             string fp = Fingerprint(server);

@@ -216,8 +216,9 @@ public class EthernetIpDriver : IDisposable, IDeviceHealth
             {
                 if (h.Faulted)
                 {
-                    // Recover tags that failed earlier once the PLC answers.
-                    h.Tag.Initialize();
+                    // Recover tags that failed earlier once the PLC answers; a tag whose read failed
+                    // is still initialised and only needs the read below.
+                    if (!h.Tag.IsInitialized) h.Tag.Initialize();
                     h.Faulted = false;
                 }
                 h.Tag.Read();
@@ -304,7 +305,8 @@ public class EthernetIpDriver : IDisposable, IDeviceHealth
 
     /// <summary>
     /// Write a value into the local Arena area named by the mapping, using the
-    /// value the datatype-appropriate way for that area.
+    /// value the datatype-appropriate way for that area. The value is what the PLC holds, so it is
+    /// also the shadow the divergence pass compares that area against, whatever the tag's type.
     /// </summary>
     private void WriteLocal(Handle h, bool? boolValue = null, int? intValue = null, float? floatValue = null)
     {
@@ -315,16 +317,20 @@ public class EthernetIpDriver : IDisposable, IDeviceHealth
                 // Mixed types coerce: a number maps to a bit as nonzero, and a float is truncated
                 // for integer areas, e.g. 2.9f gives 2.
                 _arena.WriteMb(off, boolValue ?? (intValue.GetValueOrDefault() != 0 || floatValue.GetValueOrDefault() != 0f));
+                _shadowBool[h] = _arena.ReadMb(off);
                 break;
             case AreaMw:        // 2-byte integers
                 _arena.WriteMw(off, intValue ?? (boolValue == true ? 1 : (int)(floatValue ?? 0f)));
+                _shadowInt[h] = _arena.ReadMw(off);
                 break;
             case AreaMd:        // 4-byte integers
                 _arena.WriteMd(off, intValue ?? (boolValue == true ? 1 : (int)(floatValue ?? 0f)));
+                _shadowInt[h] = _arena.ReadMd(off);
                 break;
             case AreaMr:        // 4-byte floats
                 // MR receives integers as floats; a DINT above 2^24 loses precision.
                 _arena.WriteMr(off, floatValue ?? (boolValue == true ? 1f : (intValue ?? 0)));
+                _shadowFloat[h] = _arena.ReadMr(off);
                 break;
         }
     }
@@ -348,7 +354,10 @@ public class EthernetIpDriver : IDisposable, IDeviceHealth
                 (unmatched ??= new()).Add(w);
                 continue;
             }
-            WriteRemote(h, w.BoolValue, w.IntValue, w.FloatValue);
+            // The event carries its value in its own area's slot only, the others being zero; a tag
+            // of another type takes it converted, as the divergence pass below converts it.
+            int ei = w.IntValue + (int)w.FloatValue + (w.BoolValue ? 1 : 0);
+            WriteRemote(h, w.BoolValue || ei != 0 || w.FloatValue != 0f, ei, w.ArenaId == AreaMr ? w.FloatValue : ei);
             // Poll has just published the PLC's old value here; the written value replaces it so
             // the divergence pass below does not send the old value back.
             WriteLocal(h, w.BoolValue, w.IntValue, w.FloatValue);

@@ -190,6 +190,9 @@ public class ModbusTcpDriver : IDisposable, IDeviceHealth
             }
             _connectFailures = 0;
             TryReconnect();
+            // A reconnect that succeeds at once clears the error; the poll's own error stands until
+            // a poll succeeds, so health still reports it.
+            if (_connected) { ErrorType = HealthError.Classify(ex); LastError = ex.Message; }
         }
     }
 

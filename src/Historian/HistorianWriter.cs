@@ -178,9 +178,9 @@ public class HistorianWriter : IDisposable
                     patchResp.StatusCode, patchText);
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Shutdown in progress — ignore
+            // Shutdown in progress — ignore; a request timeout is logged below
         }
         catch (Exception ex)
         {
@@ -259,7 +259,9 @@ public class HistorianWriter : IDisposable
                 await Task.Delay(_config.IntervalMs, ct);
                 await WriteAll(ct);
             }
-            catch (OperationCanceledException)
+            // Only our own token ends the loop; a request timeout is an OperationCanceledException
+            // too, and is logged like any failed write.
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 break;
             }
@@ -283,6 +285,7 @@ public class HistorianWriter : IDisposable
         foreach (var tag in _tags)
         {
             var val = ReadTagValue(tag);
+            if (val is null) continue;
             var escaped = EscapeTagValue(tag.Name);
             // Line protocol: measurement,tag_name=<name> value=<val> <timestamp_ns>\n
             sb.Append("tags,tag_name=");
@@ -290,7 +293,7 @@ public class HistorianWriter : IDisposable
             sb.Append(" value=");
             // Invariant culture keeps '.' as the decimal separator; a culture using ',' would
             // split the field in line protocol.
-            sb.Append(val.ToString(CultureInfo.InvariantCulture));
+            sb.Append(val.Value.ToString(CultureInfo.InvariantCulture));
             sb.Append(' ');
             sb.Append(now);
             sb.Append('\n');
@@ -299,7 +302,7 @@ public class HistorianWriter : IDisposable
         var body = $"{_config.Url.TrimEnd('/')}/api/v2/write?org={Uri.EscapeDataString(_config.Org)}&bucket={Uri.EscapeDataString(_config.Bucket)}&precision=ns";
         // TrimEnd drops the final newline, so the body never ends with an empty line.
         using var content = new StringContent(sb.ToString().TrimEnd(), Encoding.UTF8, "text/plain");
-        var response = await _httpClient.PostAsync(body, content, ct);
+        using var response = await _httpClient.PostAsync(body, content, ct);
         if (!response.IsSuccessStatusCode)
         {
             var text = await response.Content.ReadAsStringAsync(ct);
@@ -309,12 +312,12 @@ public class HistorianWriter : IDisposable
         }
     }
 
-    private double ReadTagValue(HistorianTag tag)
+    private double? ReadTagValue(HistorianTag tag)
     {
         try
         {
-            // Bit areas are written as 1 or 0 so every point is a double; unknown areas and any
-            // read exception both yield 0, which is indistinguishable from a real zero.
+            // Bit areas are written as 1 or 0 so every point is a double; unknown areas yield 0. A
+            // read that throws gives no value, so no made-up zero is stored for the tag.
             return tag.Area switch
             {
                 ArenaArea.DI => _arena.ReadDi(tag.Offset) ? 1 : 0,
@@ -330,7 +333,7 @@ public class HistorianWriter : IDisposable
         }
         catch
         {
-            return 0;
+            return null;
         }
     }
 

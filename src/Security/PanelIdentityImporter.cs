@@ -407,13 +407,17 @@ public static class PanelIdentityImporter
         File.Move(tmp, path, true);
     }
 
-    /// <summary>Restricts the file to the current user only, dropping inherited rules.
-    /// No-op off Windows.</summary>
+    /// <summary>Restricts the file to the current user only: dropping inherited rules on
+    /// Windows, mode 0600 elsewhere.</summary>
     private static void RestrictToCurrentUser(string path)
     {
-        if (!OperatingSystem.IsWindows()) return;
         try
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+                return;
+            }
             var user = System.Security.Principal.WindowsIdentity.GetCurrent().User;
             if (user is null) return;
             var info = new FileInfo(path);

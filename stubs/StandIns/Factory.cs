@@ -2,6 +2,7 @@
 // written from what PanelIdentityImporter checks). It keeps its authority (a root CA and an
 // intermediate) in <out>/ca and reuses it, so packages made in one folder share one authority.
 using System.IO.Compression;
+using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -12,9 +13,10 @@ public static class Factory
 {
     /// <summary>
     /// Writes &lt;station&gt;.whisker-panel into outDir, and beside it the panel stand-in's
-    /// server.cert.pem / server.key.pem and ca_chain.pem. Returns the package path.
+    /// server.cert.pem / server.key.pem (naming the panel's address) and ca_chain.pem. Returns the
+    /// package path.
     /// </summary>
-    public static string Make(string outDir, string station, string passphrase, bool hmiAuth)
+    public static string Make(string outDir, string station, string passphrase, bool hmiAuth, string panelIp = "127.0.0.1")
     {
         var caDir = Path.Combine(outDir, "ca");
         Directory.CreateDirectory(caDir);
@@ -52,7 +54,7 @@ public static class Factory
                     writer.Write(text);
 
         using var serverKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var serverCert = Issue("CN=panel", serverKey, intermediate, false, TimeSpan.FromDays(365));
+        using var serverCert = Issue("CN=panel", serverKey, intermediate, false, TimeSpan.FromDays(365), panelIp);
         File.WriteAllText(Path.Combine(outDir, "server.cert.pem"), serverCert.ExportCertificatePem() + "\n");
         File.WriteAllText(Path.Combine(outDir, "server.key.pem"), serverKey.ExportPkcs8PrivateKeyPem());
         File.WriteAllText(Path.Combine(outDir, "ca_chain.pem"), caChain);
@@ -72,9 +74,15 @@ public static class Factory
         return cert;
     }
 
-    private static X509Certificate2 Issue(string subject, ECDsa key, X509Certificate2? issuer, bool ca, TimeSpan life)
+    private static X509Certificate2 Issue(string subject, ECDsa key, X509Certificate2? issuer, bool ca, TimeSpan life, string? ip = null)
     {
         var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256);
+        if (ip is not null)
+        {
+            var names = new SubjectAlternativeNameBuilder();
+            names.AddIpAddress(IPAddress.Parse(ip));
+            request.CertificateExtensions.Add(names.Build());
+        }
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(ca, false, 0, true));
         request.CertificateExtensions.Add(new X509KeyUsageExtension(ca
             ? X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign

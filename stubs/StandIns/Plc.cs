@@ -17,6 +17,10 @@ public sealed class Plc : TcpStandIn
     private readonly Dictionary<string, (ushort Code, byte[] Value)> _tags = new();
     private uint _nextSession = 0x1000;
 
+    /// <summary>Tags that answer "path destination unknown" for now, as while a program download
+    /// replaces them.</summary>
+    public HashSet<string> Unavailable { get; } = [];
+
     /// <summary>Tags as name:TYPE=value, e.g. "Line.Speed:DINT=1200".</summary>
     public Plc(string ip, IEnumerable<string> tags, int port = 44818) : base(ip, port)
     {
@@ -116,7 +120,7 @@ public sealed class Plc : TcpStandIn
         }
         lock (_tags)
         {
-            if (!_tags.TryGetValue(name.ToString(), out var tag))
+            if (Unavailable.Contains(name.ToString()) || !_tags.TryGetValue(name.ToString(), out var tag))
                 return [(byte)(service | 0x80), 0, 0x05, 0];   // path destination unknown
             if (service == 0x4C)
                 return [0xCC, 0, 0, 0, (byte)tag.Code, (byte)(tag.Code >> 8), .. tag.Value];

@@ -22,9 +22,10 @@ switch (args.FirstOrDefault())
     case "influxdb":    // influxdb <ip> <port> <token> <org> [bucket[:everySeconds]]...
         server = new InfluxDb(plain[0], int.Parse(plain[1]), plain[2], plain[3], plain.Skip(4));
         break;
-    case "factory":     // factory <out-dir> <station> [--hmi-auth]; passphrase in WHISKER_PANEL_PASSPHRASE
+    case "factory":     // factory <out-dir> <station> [--hmi-auth] [--panel-ip <ip>]; passphrase in WHISKER_PANEL_PASSPHRASE
         Console.WriteLine(Factory.Make(plain[0], plain[1],
-            Environment.GetEnvironmentVariable("WHISKER_PANEL_PASSPHRASE") ?? "", options.Contains("--hmi-auth")));
+            Environment.GetEnvironmentVariable("WHISKER_PANEL_PASSPHRASE") ?? "", options.Contains("--hmi-auth"),
+            Option("--panel-ip") ?? "127.0.0.1"));
         return 0;
     default:
         Console.Error.WriteLine("usage: StandIns modbus|panel|plc|influxdb|factory ...");

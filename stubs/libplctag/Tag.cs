@@ -33,9 +33,14 @@ public class Tag : IDisposable
     private ushort _typeCode;
     private byte[] _buffer = [];
 
-    /// <summary>Opens the session and reads the tag once, so a bad tag or PLC fails here.</summary>
+    /// <summary>True once Initialize has succeeded, until Dispose.</summary>
+    public bool IsInitialized { get; private set; }
+
+    /// <summary>Opens the session and reads the tag once, so a bad tag or PLC fails here. A tag is
+    /// initialised once; a second call throws.</summary>
     public void Initialize()
     {
+        if (IsInitialized) throw new InvalidOperationException("Already initialized");
         Close();
         _buffer = new byte[ElementSize * ElementCount];
         int ms = (int)Timeout.TotalMilliseconds;
@@ -48,6 +53,7 @@ public class Tag : IDisposable
         _stream = _tcp.GetStream();
         Exchange(RegisterSession, [1, 0, 0, 0]);   // protocol version 1, options 0
         Read();
+        IsInitialized = true;
     }
 
     public void Read()
@@ -179,6 +185,7 @@ public class Tag : IDisposable
     {
         try { if (_session != 0) Exchange(UnRegisterSession, []); } catch { }
         _session = 0;
+        IsInitialized = false;
         _stream?.Dispose();
         _tcp?.Dispose();
         _stream = null;

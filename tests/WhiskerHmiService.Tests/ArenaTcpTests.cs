@@ -59,17 +59,20 @@ public class ArenaTcpTests
         Assert.NotNull(driver.LastSuccessUtc);
     }
 
-    [Fact]
-    public void FingerprintPinThatDoesNotMatch_RefusesTheLink()
+    [Theory]
+    [InlineData(false)]     // a pin that does not match
+    [InlineData(true)]      // no pin, and the panel's certificate is the same CA's for another host
+    public void ServerThatIsNotThisDevice_RefusesTheLink(bool certForAnotherHost)
     {
         var (config, factory) = WithIdentity();
         ArenaTls.BaseDir = config;
+        if (certForAnotherHost) Factory.Make(factory, "PANEL-1", Passphrase, false, panelIp: "127.0.0.9");
         int port = FreePort();
         using var panel = new Panel("127.0.0.1", port, [], factory);
         using var driver = new ArenaTcpDriver(new ArenaManager(), new DeviceConfig
         {
             Name = "panel", Ip = "127.0.0.1", Port = port, Tls = true, TimeoutMs = 2000,
-            ServerFingerprint = "SHA256:" + new string('0', 64),
+            ServerFingerprint = certForAnotherHost ? null : "SHA256:" + new string('0', 64),
         }, NullLogger.Instance);
 
         driver.Connect();

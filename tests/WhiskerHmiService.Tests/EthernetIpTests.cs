@@ -69,6 +69,48 @@ public class EthernetIpTests
     }
 
     [Fact]
+    public void WriteableRealInAnIntegerArea_KeepsItsFraction_AndTakesALocalWrite()
+    {
+        using var plc = new Plc("127.0.0.27", ["Rate:REAL=2.5"]);
+        var arena = new ArenaManager();
+        using var driver = Driver(arena, "127.0.0.27", "ControlLogix",
+            new EipTagMapping { PlcTag = "Rate", DataType = "REAL", LocalArena = "mw", LocalOffset = 1 });
+        driver.Connect();
+        driver.Poll();
+        driver.Poll();
+        Assert.Equal(2.5, plc.Get("Rate"));
+        Assert.Equal(2, arena.ReadMw(1));
+
+        arena.WriteMw(1, 7);
+        arena.EnqueueWrite(ArenaManager.LocalAreaIds.MW, 1, 7);
+        driver.Poll();
+        driver.Poll();
+
+        Assert.Equal(7.0, plc.Get("Rate"));
+        Assert.Equal(7, arena.ReadMw(1));
+    }
+
+    [Fact]
+    public void TagThatFailsARead_IsReadAgainOnceThePlcAnswers()
+    {
+        using var plc = new Plc("127.0.0.28", ["Count:DINT=9", "Other:DINT=3"]);
+        var arena = new ArenaManager();
+        using var driver = Driver(arena, "127.0.0.28", "ControlLogix",
+            new() { PlcTag = "Count", DataType = "DINT", LocalArena = "md", LocalOffset = 1 },
+            new() { PlcTag = "Other", DataType = "DINT", LocalArena = "md", LocalOffset = 2 });
+        driver.Connect();
+        plc.Unavailable.Add("Other");
+        driver.Poll();
+        Assert.Equal(HealthError.Device, driver.ErrorType);
+
+        plc.Unavailable.Clear();
+        driver.Poll();
+
+        Assert.Equal(HealthError.None, driver.ErrorType);
+        Assert.Equal(3, arena.ReadMd(2));
+    }
+
+    [Fact]
     public void UnknownTag_LeavesDriverConnectedWithDeviceError()
     {
         using var plc = new Plc("127.0.0.24", ["Count:DINT=9"]);

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -112,5 +115,26 @@ public class HistorianTests
 
         WaitUntil(() => logger.Count("InfluxDB write failed (Unauthorized)") >= 3);
         Assert.Empty(influx.Points);
+    }
+
+    [Fact]
+    public void WriteThatTimesOut_IsLoggedAndTheWriterGoesOn()
+    {
+        // A server that takes the connection and never answers. The client's timeout is HttpClient's
+        // 100 s default, which nothing configures; it is cut to 300 ms so that a test can wait for it.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var logger = new ListLogger();
+        using var writer = new HistorianWriter(new ArenaManager(), new HistorianConfig
+        {
+            Url = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/", IntervalMs = 100, RetentionDays = 0,
+        }, HistorianWriter.LoadSymbols(Symbols(("a", "%MW0")), logger), logger);
+        var client = (HttpClient)typeof(HistorianWriter).GetField("_httpClient", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(writer)!;
+        client.Timeout = TimeSpan.FromMilliseconds(300);
+
+        writer.Start(CancellationToken.None);
+
+        WaitUntil(() => logger.Count("Historian write error") >= 2);
+        silent.Stop();
     }
 }

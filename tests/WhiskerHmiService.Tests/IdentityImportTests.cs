@@ -63,6 +63,9 @@ public class IdentityImportTests
         Assert.True(File.Exists(Path.Combine(security, "crl.pem")));
         Assert.Equal(Member(package, "hmi_auth.json"), File.ReadAllText(Path.Combine(config, "hmi_auth.json")));
         Assert.False(File.Exists(Path.Combine(security, PanelIdentityImporter.RequiredMarker)));
+        if (!OperatingSystem.IsWindows())
+            foreach (var secret in new[] { Path.Combine(security, "hmi.key.pem"), Path.Combine(config, "hmi_auth.json") })
+                Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(secret));
     }
 
     [Fact]

@@ -1,5 +1,3 @@
-using System.Net;
-using FluentModbus;
 using Microsoft.Extensions.Logging.Abstractions;
 using StandIns;
 using WhiskerHmiService.Arena;
@@ -79,15 +77,18 @@ public class ModbusTests
     }
 
     [Fact]
-    public void ExceptionAnswer_ThrowsModbusException_ClassifiedAsDevice()
+    public void ExceptionAnswer_ReportsADeviceError_ThoughTheReconnectSucceeds()
     {
         int port = FreePort();
+        // 201..203 are mapped but the device has only 200, so it answers with an exception.
         using var device = new ModbusDevice("127.0.0.1", port, new() { [200] = 1 });
-        using var client = new ModbusTcpClient();
-        client.Connect(new IPEndPoint(IPAddress.Loopback, port), ModbusEndianness.BigEndian);
+        using var driver = new ModbusTcpDriver(new ArenaManager(), Config(port), NullLogger.Instance);
+        driver.Connect();
 
-        Assert.Equal([(short)1], client.ReadHoldingRegisters<short>(1, 200, 1).ToArray());
-        var ex = Assert.Throws<ModbusException>(() => { client.ReadHoldingRegisters<short>(1, 200, 2); });
-        Assert.Equal(HealthError.Device, HealthError.Classify(ex));
+        driver.Poll();
+
+        Assert.True(driver.IsConnected);
+        Assert.Equal(HealthError.Device, driver.ErrorType);
+        Assert.NotEmpty(driver.LastError);
     }
 }

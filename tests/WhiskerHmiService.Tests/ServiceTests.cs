@@ -10,7 +10,7 @@ public class ServiceTests
     private const ushort DI = 0, AI = 2, AQ = 3, MB = 4, MW = 5, MR = 6, MD = 7;
 
     [Fact]
-    public async Task ArenaServer_WriteThenRead_GivesBackEachArea_AndMwWriteReachesTheField()
+    public async Task ArenaServer_WriteThenRead_GivesBackEachArea_AndMwWriteReachesTheField_ButNotACountPastTheArea()
     {
         var dir = TempDir();
         int port = FreePort();
@@ -41,6 +41,10 @@ public class ServiceTests
         Thread.Sleep(600);      // a later poll keeps the written value on both sides
         Assert.Equal(1234, plc.Get("Speed"));
         Assert.Equal([1234], client.ReadInts(MW, 3, 1));
+
+        // A WRITE whose count is past MW's 4096 is refused at its header: the client is dropped
+        // instead of the server waiting for a payload of that size.
+        Assert.Throws<EndOfStreamException>(() => client.Request(0x03, MW, 0, 4097));
 
         stop.Cancel();
         await worker.StopAsync(default);
