@@ -316,21 +316,25 @@ public class EthernetIpDriver : IDisposable, IDeviceHealth
             case AreaMb:        // BOOL bits
                 // Mixed types coerce: a number maps to a bit as nonzero, and a float is truncated
                 // for integer areas, e.g. 2.9f gives 2.
-                _arena.WriteMb(off, boolValue ?? (intValue.GetValueOrDefault() != 0 || floatValue.GetValueOrDefault() != 0f));
-                _shadowBool[h] = _arena.ReadMb(off);
+                bool mb = boolValue ?? (intValue.GetValueOrDefault() != 0 || floatValue.GetValueOrDefault() != 0f);
+                _arena.WriteMb(off, mb);
+                _shadowBool[h] = mb;
                 break;
             case AreaMw:        // 2-byte integers
-                _arena.WriteMw(off, intValue ?? (boolValue == true ? 1 : (int)(floatValue ?? 0f)));
-                _shadowInt[h] = _arena.ReadMw(off);
+                int mw = intValue ?? (boolValue == true ? 1 : (int)(floatValue ?? 0f));
+                _arena.WriteMw(off, mw);
+                _shadowInt[h] = mw;
                 break;
             case AreaMd:        // 4-byte integers
-                _arena.WriteMd(off, intValue ?? (boolValue == true ? 1 : (int)(floatValue ?? 0f)));
-                _shadowInt[h] = _arena.ReadMd(off);
+                int md = intValue ?? (boolValue == true ? 1 : (int)(floatValue ?? 0f));
+                _arena.WriteMd(off, md);
+                _shadowInt[h] = md;
                 break;
             case AreaMr:        // 4-byte floats
                 // MR receives integers as floats; a DINT above 2^24 loses precision.
-                _arena.WriteMr(off, floatValue ?? (boolValue == true ? 1f : (intValue ?? 0)));
-                _shadowFloat[h] = _arena.ReadMr(off);
+                float mr = floatValue ?? (boolValue == true ? 1f : (intValue ?? 0));
+                _arena.WriteMr(off, mr);
+                _shadowFloat[h] = mr;
                 break;
         }
     }
