@@ -67,7 +67,7 @@ public class Worker : BackgroundService
         // The callbacks read the driver lists when called, so a status request that arrives before
         // the drivers are added returns a partial list.
         _arenaServer = new ArenaServer(_arena,
-            LoggerFactoryExtensions.CreateLogger<ArenaServer>(_loggerFactory),
+            _loggerFactory.CreateLogger<ArenaServer>(),
             () => BuildStatusJson(),
             () => FetchAlertHistory());
 
@@ -85,7 +85,7 @@ public class Worker : BackgroundService
             if (device.Protocol == "tcp")
             {
                 var driver = new ModbusTcpDriver(_arena, device,
-                    LoggerFactoryExtensions.CreateLogger<ModbusTcpDriver>(_loggerFactory));
+                    _loggerFactory.CreateLogger<ModbusTcpDriver>());
                 // Each Connect runs in turn before the poll loop starts, so a slow device delays
                 // every later one.
                 driver.Connect();
@@ -96,7 +96,7 @@ public class Worker : BackgroundService
             else if (device.Protocol == "arena_tcp")
             {
                 var driver = new ArenaTcpDriver(_arena, device,
-                    LoggerFactoryExtensions.CreateLogger<ArenaTcpDriver>(_loggerFactory));
+                    _loggerFactory.CreateLogger<ArenaTcpDriver>());
                 driver.Connect();
                 _arenaDrivers.Add(driver);
                 _logger.LogInformation("Arena TCP driver: {Name} ({Ip}:{Port})",
@@ -105,7 +105,7 @@ public class Worker : BackgroundService
             else if (device.Protocol == "ethernet_ip")
             {
                 var driver = new EthernetIpDriver(_arena, device,
-                    LoggerFactoryExtensions.CreateLogger<EthernetIpDriver>(_loggerFactory));
+                    _loggerFactory.CreateLogger<EthernetIpDriver>());
                 driver.Connect();
                 _eipDrivers.Add(driver);
                 _logger.LogInformation("EtherNet/IP driver: {Name} ({Ip}:{Port} {Plc}, {Tags} tags)",
@@ -131,7 +131,7 @@ public class Worker : BackgroundService
             if (histTags.Count > 0)
             {
                 _historian = new HistorianWriter(_arena, ioConfig.Historian, histTags,
-                    LoggerFactoryExtensions.CreateLogger<HistorianWriter>(_loggerFactory));
+                    _loggerFactory.CreateLogger<HistorianWriter>());
                 _historian.Start(stoppingToken);
             }
             else

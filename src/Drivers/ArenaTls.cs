@@ -55,7 +55,7 @@ public sealed class ArenaTls
             string usable = NoIdentityMessage(Path.GetDirectoryName(certPath));
             // The message logged and thrown is the same text the operator sees, so the paths stay
             // out of the exception.
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError(logger, "ArenaTCP {Name}: {Msg} (looked for {Cert}, {Key})", cfg.Name, usable, certPath, keyPath);
+            logger.LogError("ArenaTCP {Name}: {Msg} (looked for {Cert}, {Key})", cfg.Name, usable, certPath, keyPath);
             throw new InvalidOperationException(usable);
         }
         // The identity check runs first so a missing identity reports the operator-facing text,
@@ -78,7 +78,7 @@ public sealed class ArenaTls
         // A malformed fingerprint normalizes to null and turns pinning off rather than failing the
         // load.
         string? pin = NormalizeFingerprint(cfg.ServerFingerprint);
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(logger, "ArenaTCP {Name}: TLS client cert {Subject} (fp {Fp}), {Anchors} trust anchor(s){Pin}",
+        logger.LogInformation("ArenaTCP {Name}: TLS client cert {Subject} (fp {Fp}), {Anchors} trust anchor(s){Pin}",
             cfg.Name, pfx.Subject, Fingerprint(pfx)[..16], anchors.Count,
             pin == null ? "" : ", server pinned to " + pin[..16] + "…");
         return new ArenaTls(pfx, anchors, pin, logger, cfg.Name);
@@ -98,7 +98,7 @@ public sealed class ArenaTls
         // Synchronous handshake; a ValidateServer false result surfaces here as an
         // AuthenticationException, which HealthError classes as ConnLost.
         ssl.AuthenticateAsClient(opts);
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "ArenaTCP {Name}: TLS {Proto} {Cipher} established",
+        _logger.LogInformation("ArenaTCP {Name}: TLS {Proto} {Cipher} established",
             _deviceName, ssl.SslProtocol, ssl.NegotiatedCipherSuite);
         return ssl;
     }
@@ -110,7 +110,7 @@ public sealed class ArenaTls
         // makes the handshake fail.
         if (certificate is null)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "ArenaTCP {Name}: server presented no certificate", _deviceName);
+            _logger.LogWarning("ArenaTCP {Name}: server presented no certificate", _deviceName);
             return false;
         }
 
@@ -136,7 +136,7 @@ public sealed class ArenaTls
             // ChainStatus holds one entry per failure reason, e.g. "untrusted root; expired", so
             // the log names every cause at once.
             string why = string.Join("; ", chain.ChainStatus.Select(s => s.StatusInformation.Trim()));
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "ArenaTCP {Name}: server cert {Subject} rejected — {Why}",
+            _logger.LogWarning("ArenaTCP {Name}: server cert {Subject} rejected — {Why}",
                 _deviceName, server.Subject, why);
             return false;
         }
@@ -145,7 +145,7 @@ public sealed class ArenaTls
         // name the platform checked against the host we dialled has to match.
         if ((errors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "ArenaTCP {Name}: server cert {Subject} does not name the host it was reached at",
+            _logger.LogWarning("ArenaTCP {Name}: server cert {Subject} does not name the host it was reached at",
                 _deviceName, server.Subject);
             return false;
         }
@@ -159,7 +159,7 @@ public sealed class ArenaTls
             // ignore-case compare is a second guard against mixed case.
             if (!string.Equals(fp, _pinnedFingerprint, StringComparison.OrdinalIgnoreCase))
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "ArenaTCP {Name}: server fingerprint {Fp} does not match pin {Pin}",
+                _logger.LogWarning("ArenaTCP {Name}: server fingerprint {Fp} does not match pin {Pin}",
                     _deviceName, fp[..16], _pinnedFingerprint[..16]);
                 return false;
             }
