@@ -198,7 +198,7 @@ public class ArenaManager
     /// Only queues the value for the field. _md is unchanged until something writes it back through
     /// WriteMd.
     /// </summary>
-    public void EnqueueWriteMd(int offset, int value) => EnqueueWrite(ArenaManager.LocalAreaIds.MD, offset, value);
+    public void EnqueueWriteMd(int offset, int value) => EnqueueWrite(LocalAreaIds.MD, offset, value);
     public int[] ReadMdBulk(int offset, int count)
     {
         _lock.EnterReadLock();

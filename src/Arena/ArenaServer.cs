@@ -230,9 +230,9 @@ public class ArenaServer : IDisposable
 
     private int GetPayloadSize(ushort areaId, int count) => areaId switch
     {
-        0 or 1 or 4 => count,        // bools: 1 byte each
-        2 or 3 or 5 or 7 => count * 4, // ints: 4 bytes each
-        6 => count * 4,               // float: 4 bytes each
+        (ushort)ArenaArea.DI or (ushort)ArenaArea.DQ or (ushort)ArenaArea.MB => count, // bools: 1 byte each
+        (ushort)ArenaArea.AI or (ushort)ArenaArea.AQ or (ushort)ArenaArea.MW or (ushort)ArenaArea.MD => count * 4, // ints: 4 bytes each
+        (ushort)ArenaArea.MR => count * 4, // float: 4 bytes each
         _ => 0
     };
 

@@ -17,14 +17,14 @@ namespace WhiskerHmiService.Drivers;
 public class EthernetIpDriver : IDisposable, IDeviceHealth
 {
     // Local Arena area IDs.
-    private const byte AreaMb = 4;
+    private const byte AreaMb = ArenaManager.LocalAreaIds.MB;
     /// <summary>
     /// Area IDs must match the IDs ArenaManager writes use, since forwarded write events are
     /// matched on (ArenaId, Offset).
     /// </summary>
-    private const byte AreaMw = 5;
-    private const byte AreaMr = 6;
-    private const byte AreaMd = 7;
+    private const byte AreaMw = ArenaManager.LocalAreaIds.MW;
+    private const byte AreaMr = ArenaManager.LocalAreaIds.MR;
+    private const byte AreaMd = ArenaManager.LocalAreaIds.MD;
 
     private readonly ArenaManager _arena;
     private readonly DeviceConfig _config;
