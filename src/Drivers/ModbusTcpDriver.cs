@@ -164,10 +164,10 @@ public class ModbusTcpDriver : IDisposable, IDeviceHealth
                     case "ai":
                         // raw is unsigned, so analog values land in 0..65535 and are never
                         // negative.
-                        _arena.WriteAi(reg.ArenaOffset, (int)raw);
+                        _arena.WriteAi(reg.ArenaOffset, raw);
                         break;
                     case "aq":
-                        _arena.WriteAq(reg.ArenaOffset, (int)raw);
+                        _arena.WriteAq(reg.ArenaOffset, raw);
                         break;
                 }
             }

@@ -372,8 +372,7 @@ public static class PanelIdentityImporter
             if (!PemEncoding.TryFind(pem, out var fields) || pem[fields.Label] != "X509 CRL")
                 throw new ImportException("crl.pem is not an X509 CRL");
             var der = Convert.FromBase64String(pem[fields.Base64Data]);
-            System.Numerics.BigInteger _;
-            System.Security.Cryptography.X509Certificates.CertificateRevocationListBuilder.Load(der, out _);
+            CertificateRevocationListBuilder.Load(der, out _);
         }
         catch (Exception e) when (e is CryptographicException or FormatException)
         {
