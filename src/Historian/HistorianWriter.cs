@@ -299,10 +299,10 @@ public class HistorianWriter : IDisposable
             sb.Append('\n');
         }
 
-        var body = $"{_config.Url.TrimEnd('/')}/api/v2/write?org={Uri.EscapeDataString(_config.Org)}&bucket={Uri.EscapeDataString(_config.Bucket)}&precision=ns";
+        var writeUrl = $"{_config.Url.TrimEnd('/')}/api/v2/write?org={Uri.EscapeDataString(_config.Org)}&bucket={Uri.EscapeDataString(_config.Bucket)}&precision=ns";
         // TrimEnd drops the final newline, so the body never ends with an empty line.
         using var content = new StringContent(sb.ToString().TrimEnd(), Encoding.UTF8, "text/plain");
-        using var response = await _httpClient.PostAsync(body, content, ct);
+        using var response = await _httpClient.PostAsync(writeUrl, content, ct);
         if (!response.IsSuccessStatusCode)
         {
             var text = await response.Content.ReadAsStringAsync(ct);

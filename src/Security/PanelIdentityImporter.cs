@@ -163,10 +163,10 @@ public static class PanelIdentityImporter
             var crlPath = Path.Combine(securityDir, "crl.pem");
 
             // Plaintext PKCS#8 at rest, restricted to the current user.
-            var keyPem2 = PemEncoding.WriteString("PRIVATE KEY", key.ExportPkcs8PrivateKey());
+            var plainKeyPem = PemEncoding.WriteString("PRIVATE KEY", key.ExportPkcs8PrivateKey());
             // The key is written and restricted first. The restriction is applied after the
             // rename, so for a short window the file carries inherited permissions.
-            WriteText(keyPath, keyPem2);
+            WriteText(keyPath, plainKeyPem);
             RestrictToCurrentUser(keyPath);
 
             WriteText(certPath, cert.ExportCertificatePem() + "\n");
