@@ -276,29 +276,22 @@ public class EthernetIpDriver : IDisposable, IDeviceHealth
             case "BOOL":
                 bool b = tag.GetBit(0);
                 WriteLocal(h, boolValue: b);
-                // Shadow updates after the local write, so the read value is not seen as a local
-                // change to push back.
-                _shadowBool[h] = b;
                 break;
             case "SINT":
                 int sint = tag.GetInt8(0);
                 WriteLocal(h, intValue: sint);
-                _shadowInt[h] = sint;
                 break;
             case "INT":
                 int i16 = tag.GetInt16(0);
                 WriteLocal(h, intValue: i16);
-                _shadowInt[h] = i16;
                 break;
             case "DINT":
                 int i32 = tag.GetInt32(0);
                 WriteLocal(h, intValue: i32);
-                _shadowInt[h] = i32;
                 break;
             case "REAL":
                 float f = tag.GetFloat32(0);
                 WriteLocal(h, floatValue: f);
-                _shadowFloat[h] = f;
                 break;
         }
     }
@@ -306,7 +299,8 @@ public class EthernetIpDriver : IDisposable, IDeviceHealth
     /// <summary>
     /// Write a value into the local Arena area named by the mapping, using the
     /// value the datatype-appropriate way for that area. The value is what the PLC holds, so it is
-    /// also the shadow the divergence pass compares that area against, whatever the tag's type.
+    /// also the shadow the divergence pass compares that area against, whatever the tag's type;
+    /// a value read is then not taken for a local change to push back.
     /// </summary>
     private void WriteLocal(Handle h, bool? boolValue = null, int? intValue = null, float? floatValue = null)
     {
